@@ -1,0 +1,70 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using Microsoft.Win32;
+
+namespace InstallerUtilities
+{
+  internal static class Windows
+  {
+    [DllImport("user32.dll")]
+    private static extern bool SetForegroundWindow(IntPtr hWnd);
+    internal static System.Windows.Forms.IWin32Window CreateTopMostWindow()
+    {
+      var win = new System.Windows.Forms.Form();
+      SetForegroundWindow(win.Handle);
+      return win;
+    }
+
+    public static string GetExceptionMessages(Exception ex)
+    {
+      string sRtn = ex.Message;
+      while (ex.InnerException != null)
+      {
+        ex = ex.InnerException;
+        sRtn += "\n[" + ex.Message + "]";
+      }
+      Logging.UpdateLogFile(string.Format("EXCEPTION: {0}", sRtn));
+      return sRtn;
+    }
+
+    public static string TranslateSecurityIdentifier(string sid)
+    {
+      string rtn = sid;
+      Logging.UpdateLogFile("Translating SID: " + sid);
+
+      if (sid == "NT AUTHORITY\\SYSTEM")
+      {
+        rtn = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null).Translate(typeof(NTAccount)).Value;
+      }
+      else if (sid == "NT AUTHORITY\\LOCAL SERVICE")
+      {
+        rtn = new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null).Translate(typeof(NTAccount)).Value;
+      }
+      else if (sid == "NT AUTHORITY\\NETWORK SERVICE")
+      {
+        rtn = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null).Translate(typeof(NTAccount)).Value;
+      }
+      else if (sid == "NT AUTHORITY\\ANONYMOUS LOGON")
+      {
+        rtn = new SecurityIdentifier(WellKnownSidType.AnonymousSid, null).Translate(typeof(NTAccount)).Value;
+      }
+
+      return rtn;
+    }
+
+    /// <summary>
+    /// Display a message box that is guaranteed to be topmost.
+    /// </summary>
+    /// <param name="message">Message displayed in box</param>
+    /// <param name="caption">Optional caption displayed in title bar of message box</param>
+    public static void ShowMessage(string message, string caption = null)
+    {
+      if (String.IsNullOrEmpty(caption))
+      {
+        caption = Localization.L.Instance.__("KEY_TITLE_INSTALLER_UTILITIES");
+      }
+      System.Windows.Forms.MessageBox.Show(CreateTopMostWindow(), message, caption);
+    }
+  }
+}

@@ -1,0 +1,153 @@
+using System;
+using Microsoft.Win32;
+
+namespace InstallerUtilities
+{
+	static class XmlDocumentMergeController
+	{
+		public static System.Xml.XmlDocument MergeDocuments (System.Xml.XmlDocument sourceDoc, System.Xml.XmlDocument destDoc)
+		{
+			UpdateExistingElementsAndAttribs(sourceDoc, destDoc);
+
+			return destDoc;
+		}
+
+		private static void UpdateExistingElementsAndAttribs (System.Xml.XmlDocument fromXdoc, System.Xml.XmlDocument toXdoc)
+		{
+			UpdateExistingElementsAndAttribsRecurse(fromXdoc.ChildNodes, toXdoc);
+		}
+
+    private static System.Text.RegularExpressions.Regex _typeParsePattern = new System.Text.RegularExpressions.Regex("([^,]+),");
+
+		private static void UpdateExistingElementsAndAttribsRecurse (System.Xml.XmlNodeList fromNodes, System.Xml.XmlNode toParentNode)
+		{
+      int iSameElementIndex = -1;
+      System.Xml.XmlNode lastMatchedSourceNode = null;
+			foreach (System.Xml.XmlNode node in fromNodes)
+			{
+				if (node.NodeType == System.Xml.XmlNodeType.Element)
+				{
+          iSameElementIndex = (lastMatchedSourceNode != null) && node.Name.Equals(lastMatchedSourceNode.Name, StringComparison.InvariantCultureIgnoreCase) && (node.NamespaceURI == lastMatchedSourceNode.NamespaceURI) ? iSameElementIndex + 1 : 0;
+          lastMatchedSourceNode = node;
+
+          //look for a matching element
+          System.Xml.XmlNode matchingDestinationNode;
+					if (node.Attributes["key"] != null)
+					{
+            matchingDestinationNode = SelectSingleNodeMatchingNamespaceURI(toParentNode, node, node.Attributes["key"]);
+					}
+					else if (node.Attributes["name"] != null)
+					{
+            matchingDestinationNode = SelectSingleNodeMatchingNamespaceURI(toParentNode, node, node.Attributes["name"]);
+					}
+          else if (node.Attributes["type"] != null)
+					{
+            matchingDestinationNode = SelectSingleNodeMatchingNamespaceURI(toParentNode, node, node.Attributes["type"]);
+					}
+					else
+					{
+            matchingDestinationNode = SelectSingleNodeMatchingNamespaceURI(toParentNode, node, iSameElementIndex);
+					}
+					//if no match found, create element
+					if (matchingDestinationNode == null)
+					{
+            if (node == null) throw new ApplicationException("node is null");
+            if (node.Name == null) throw new ApplicationException("node.Name is null");
+            if (toParentNode == null) throw new ApplicationException("toParentNode is null");
+            if (toParentNode.OwnerDocument == null) throw new ApplicationException("toParentNode.OwnerDocument is null");
+            if (node.ParentNode.Name != toParentNode.Name) throw new ApplicationException("node.ParentNode.Name != toParentNode.Name: " + node.ParentNode.Name + " != " + toParentNode.Name);
+            // create and append element
+            try
+            {
+              matchingDestinationNode = (System.Xml.XmlNode)toParentNode.AppendChild(toParentNode.OwnerDocument.CreateElement(node.Name));
+            }
+            catch (Exception ex)
+            {
+              throw new ApplicationException("ex during toNode = toParentNode.AppendChild() - " + Windows.GetExceptionMessages(ex));
+            }
+					}
+          // update node value
+          System.Xml.XmlNode textElement = GetTextElement(node);
+          if (textElement != null)
+          {
+            matchingDestinationNode.InnerText = textElement.InnerText;
+          }
+
+          // copy source attributes onto matching node, adding those it lacks
+          foreach (System.Xml.XmlAttribute attrib in node.Attributes)
+          {
+            System.Xml.XmlAttribute fromAttrib = matchingDestinationNode.Attributes[attrib.Name];
+
+            if (fromAttrib == null)
+            {
+              fromAttrib = matchingDestinationNode.Attributes.Append(matchingDestinationNode.OwnerDocument.CreateAttribute(attrib.Name));
+            }
+
+            fromAttrib.InnerText = attrib.InnerText;
+          }
+          ((System.Xml.XmlElement)matchingDestinationNode).IsEmpty = !matchingDestinationNode.HasChildNodes;
+					UpdateExistingElementsAndAttribsRecurse(node.ChildNodes, matchingDestinationNode);
+				}
+			}
+		}
+
+
+		private static System.Xml.XmlNode GetTextElement (System.Xml.XmlNode node)
+		{
+			foreach (System.Xml.XmlNode child in node.ChildNodes)
+			{
+				if (child.NodeType == System.Xml.XmlNodeType.Text)
+					return child;
+			}
+			return null;
+		}
+
+		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode nodeName)
+		{
+			return SelectSingleNodeMatchingNamespaceURI(node, nodeName, null);
+		}
+		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode nodeName, int iSameElement)
+		{
+      return SelectSingleNodeMatchingNamespaceURI(node, nodeName, null, iSameElement);
+		}
+		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode nodeName, System.Xml.XmlAttribute keyAttrib)
+		{
+			return SelectSingleNodeMatchingNamespaceURI(node, nodeName, keyAttrib, 0);
+		}
+    private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI(System.Xml.XmlNode node, System.Xml.XmlNode nodeName, System.Xml.XmlAttribute keyAttrib, int iSameElement)
+		{
+			System.Xml.XmlNode returnNode = null;
+      int iElemCount = -1;
+			foreach (System.Xml.XmlNode child in node.ChildNodes)
+			{
+				if (child.Name.Equals(nodeName.Name, StringComparison.InvariantCultureIgnoreCase) && child.NamespaceURI.Equals(nodeName.NamespaceURI, StringComparison.InvariantCultureIgnoreCase))
+				{
+          ++iElemCount;
+
+          if (keyAttrib == null)
+          {
+            /* if named elem occurs more times than current node, keep going until matching count found */
+            if (iElemCount != iSameElement) continue;
+            return child;
+          }
+
+          if (child.Attributes[keyAttrib.Name] != null && child.Attributes[keyAttrib.Name].InnerText.Equals(keyAttrib.InnerText, StringComparison.InvariantCultureIgnoreCase))
+          {
+            returnNode = child;
+          }
+          else if (keyAttrib != null && keyAttrib.Name.Equals("type", StringComparison.InvariantCultureIgnoreCase) && child.Attributes[keyAttrib.Name] != null)
+					{
+            System.Text.RegularExpressions.Match a = _typeParsePattern.Match(child.Attributes[keyAttrib.Name].InnerText);
+            System.Text.RegularExpressions.Match b = _typeParsePattern.Match(keyAttrib.InnerText);
+
+            if (a.Success && b.Success && a.Result("$1") == b.Result("$1"))
+						{
+							returnNode = child;
+						}
+					}
+				}
+			}
+			return returnNode;
+		}
+	}
+}
