@@ -182,7 +182,7 @@ namespace InstallerUtilities
             // and leaves -1, so the user never sees two messages.
             if(iResult == 1)
             {
-                Windows.ShowMessage(Localization.L.Instance.__("KEY_MSG_PORT_IN_USE", port));
+                Windows.ShowMessage(Localization.L.Instance.__("KEY_MSG_PORT_IN_USE", port, port));
             }
 
             return iResult;

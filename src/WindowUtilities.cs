@@ -14,7 +14,7 @@ namespace InstallerUtilities
         private const int GWL_STYLE = -16;
         private const int WS_SYSMENU = 0x00080000;
 
-        [DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll")]
         private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
 
         [DllImport("user32.dll")]

@@ -3,6 +3,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -308,7 +309,8 @@ namespace InstallerUtilities.Tests
             try
             {
                 Assert.Equal(1, new Network().IsTCPPortInUse(port));
-                Ui.AssertShown("KEY_MSG_PORT_IN_USE", port);
+                Ui.AssertShown("KEY_MSG_PORT_IN_USE", port, port);
+                Assert.DoesNotContain("%d", Ui.Messages.Single());
             }
             finally
             {

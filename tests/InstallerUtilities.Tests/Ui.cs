@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -109,19 +110,19 @@ namespace InstallerUtilities.Tests
     /// <summary>Each test starts with no message boxes recorded, and a folder of its own.</summary>
     public abstract class JobTest : IDisposable
     {
-        protected readonly string Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "iu-test-" + Guid.NewGuid().ToString("N"));
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "iu-test-" + Guid.NewGuid().ToString("N"));
 
         protected JobTest()
         {
             Ui.Reset();
-            System.IO.Directory.CreateDirectory(Folder);
+            Directory.CreateDirectory(Folder);
         }
 
-        protected string PathIn(string name) => System.IO.Path.Combine(Folder, name);
+        protected string PathIn(string name) => Path.Combine(Folder, name);
 
         public virtual void Dispose()
         {
-            System.IO.Directory.Delete(Folder, true);
+            Directory.Delete(Folder, true);
         }
     }
 }
