@@ -333,7 +333,7 @@ namespace InstallerUtilities
                     Logging.UpdateLogFile("Getting section 'access'...");
                     ConfigurationSection accessSection = config.GetSection("system.webServer/security/access", site.Name);
                     Logging.UpdateLogFile("Setting sslFlags attribute...");
-                    accessSection.SetAttributeValue("sslFlags", "Ssl");
+                    accessSection.SetAttributeValue("sslFlags", requireSsl ? "Ssl" : "None");
                     Logging.UpdateLogFile("Committing changes...");
                     serverManager.CommitChanges();
                 }

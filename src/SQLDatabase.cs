@@ -992,7 +992,7 @@ namespace InstallerUtilities
                     string password = data[6];
                     Logging.UpdateLogFile("Auth type: '" + authType + "' User name: '" + userName + "' Password: '********'");
 
-                    if (string.IsNullOrWhiteSpace(userName))
+                    if (string.IsNullOrWhiteSpace(owner))
                     {
                         Logging.UpdateLogFile("Error: No owner specified!!");
                         Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_SET_DB_OWNER_NONE")}");

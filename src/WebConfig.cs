@@ -829,7 +829,7 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(serialNumberLine);
                         serialNumberLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("key=\"registrationemail\""))
+                    else if (line.ToLower().Contains("key=\"registrationemail\"") && !String.IsNullOrEmpty(registrationEmailLine))
                     {
                         //replacement line found
                         Logging.UpdateLogFile("Found - Replacing registration email line: " + line + " => " + registrationEmailLine);
@@ -837,7 +837,7 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(registrationEmailLine);
                         registrationEmailLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("add baseaddress"))
+                    else if (line.ToLower().Contains("add baseaddress") && !String.IsNullOrEmpty(baseAddressLine))
                     {
                         //replacement line found
                         Logging.UpdateLogFile("Found - Replacing endpoint baseaddress line: " + line + " => " + baseAddressLine);
@@ -845,7 +845,7 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(baseAddressLine);
                         baseAddressLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("metconnectentities"))
+                    else if (line.ToLower().Contains("metconnectentities") && !String.IsNullOrEmpty(metconnectEntitiesLine))
                     {
                         //replacement line found
                         Logging.UpdateLogFile("Found - Replacing endpoint baseaddress line: " + line + " => " + metconnectEntitiesLine);
@@ -853,7 +853,7 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(metconnectEntitiesLine);
                         metconnectEntitiesLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("metconnectcontext"))
+                    else if (line.ToLower().Contains("metconnectcontext") && !String.IsNullOrEmpty(metconnectContextLine))
                     {
                         //replacement line found
                         Logging.UpdateLogFile("Found - Replacing metconnectcontext line: " + line + " => " + metconnectContextLine);
@@ -861,7 +861,7 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(metconnectContextLine);
                         metconnectContextLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("key=\"errorlogverbosity\""))
+                    else if (line.ToLower().Contains("key=\"errorlogverbosity\"") && !String.IsNullOrEmpty(errorLogLine))
                     {
                         //replacement line found
                         Logging.UpdateLogFile("Found - Replacing errorlogverbosity line: " + line + " => " + errorLogLine);
@@ -869,7 +869,7 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(errorLogLine);
                         errorLogLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("key=\"errorlogmaximumdays\""))
+                    else if (line.ToLower().Contains("key=\"errorlogmaximumdays\"") && !String.IsNullOrEmpty(errorLogMaxLine))
                     {
                         //replacement line found
                         Logging.UpdateLogFile("Found - Replacing errorlogmaximumdays line: " + line + " => " + errorLogMaxLine);

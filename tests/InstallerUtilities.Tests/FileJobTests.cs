@@ -256,7 +256,8 @@ namespace InstallerUtilities.Tests
             string source = WebConfig("new",
                 "<add key=\"serialNumber\" value=\"%SERIAL%\" />\n" +
                 "<add name=\"mettrack_dev\" connectionString=\"Data Source=new\" providerName=\"System.Data.SqlClient\" />\n" +
-                "<add key=\"other\" value=\"new\" />\n");
+                "<add key=\"other\" value=\"new\" />\n" +
+                "<add key=\"errorLogMaximumDays\" value=\"30\" />\n");
 
             Assert.Equal(1, new WebConfig().ReplaceWebConfigFile(site + ";" + source));
 
@@ -264,7 +265,8 @@ namespace InstallerUtilities.Tests
             {
                 "<add key=\"serialNumber\" value=\"SN-OLD\" />",
                 "<add name=\"mettrack_dev\" connectionString=\"Data Source=old;TrustServerCertificate=True\" providerName=\"System.Data.SqlClient\" />",
-                "<add key=\"other\" value=\"new\" />"
+                "<add key=\"other\" value=\"new\" />",
+                "<add key=\"errorLogMaximumDays\" value=\"30\" />"
             }, File.ReadAllLines(Path.Combine(site, "web.config")));
             Assert.True(File.Exists(Path.Combine(site, "Backup", DateTime.Now.ToString("yyyyMMdd") + "_web.config.old")));
         }

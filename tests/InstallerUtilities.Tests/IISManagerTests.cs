@@ -101,6 +101,8 @@ namespace InstallerUtilities.Tests
             XElement location = Config.Elements("location").Single();
             Assert.Equal(Site, (string)location.Attribute("path"));
             Assert.Equal("Ssl", (string)location.Element("system.webServer").Element("security").Element("access").Attribute("sslFlags"));
+            Assert.Equal(1, IISManager.SetWebsiteRequireSsl(Site + ";false"));
+            Assert.Equal("None", (string)Config.Elements("location").Single().Element("system.webServer").Element("security").Element("access").Attribute("sslFlags"));
 
             Assert.Equal(-1, IISManager.SetWebsiteRequireSsl("No Site;true"));
             Assert.Equal(0, IISManager.SetWebsiteRequireSsl(Site));

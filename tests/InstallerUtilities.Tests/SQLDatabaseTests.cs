@@ -167,12 +167,15 @@ namespace InstallerUtilities.Tests
         public void SetDatabaseOwnerNeedsALoginAndReportsTheServersAnswer()
         {
             var sql = new SQLDatabase();
-            Assert.Equal(0, sql.SetDatabaseOwner($"{Instance};{Database};svc;{Environment.MachineName};1; ;x"));
+            Assert.Equal(0, sql.SetDatabaseOwner($"{Instance};{Database}; ;{Environment.MachineName};{Login}"));
             Ui.AssertShown("KEY_MSG_CANNOT_SET_DB_OWNER_NONE");
 
-            Ui.Reset();
-            Assert.Equal(1, sql.SetDatabaseOwner($"{Instance};{Database};svc;{Environment.MachineName};{Login}"));
-            Assert.Contains("CREATE LOGIN [svc] FROM WINDOWS", Ui.Messages.Single());
+            foreach (string auth in new[] { Login, "2;;" })
+            {
+                Ui.Reset();
+                Assert.Equal(1, sql.SetDatabaseOwner($"{Instance};{Database};svc;{Environment.MachineName};{auth}"));
+                Assert.Contains("CREATE LOGIN [svc] FROM WINDOWS", Ui.Messages.Single());
+            }
         }
 
         [Fact]
