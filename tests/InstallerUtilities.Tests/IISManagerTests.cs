@@ -97,12 +97,14 @@ namespace InstallerUtilities.Tests
         [Fact]
         public void SetWebsiteRequireSslSetsTheSitesAccessSection()
         {
+            XElement Location() => Config.Elements("location").Single();
+            string SslFlags() => (string)Location().Element("system.webServer").Element("security").Element("access").Attribute("sslFlags");
+
             Assert.Equal(1, IISManager.SetWebsiteRequireSsl(Site + ";true"));
-            XElement location = Config.Elements("location").Single();
-            Assert.Equal(Site, (string)location.Attribute("path"));
-            Assert.Equal("Ssl", (string)location.Element("system.webServer").Element("security").Element("access").Attribute("sslFlags"));
+            Assert.Equal(Site, (string)Location().Attribute("path"));
+            Assert.Equal("Ssl", SslFlags());
             Assert.Equal(1, IISManager.SetWebsiteRequireSsl(Site + ";false"));
-            Assert.Equal("None", (string)Config.Elements("location").Single().Element("system.webServer").Element("security").Element("access").Attribute("sslFlags"));
+            Assert.Equal("None", SslFlags());
 
             Assert.Equal(-1, IISManager.SetWebsiteRequireSsl("No Site;true"));
             Assert.Equal(0, IISManager.SetWebsiteRequireSsl(Site));
