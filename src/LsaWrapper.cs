@@ -157,6 +157,7 @@ namespace InstallerUtilities {
                     userRights[0].MaximumLength = (UInt16)((privilegeName.Length + 1) * UnicodeEncoding.CharSize);
 
                     int result = LsaAddAccountRights(policyHandle, pSid, userRights, 1);
+                    Marshal.FreeHGlobal(userRights[0].Buffer);
 
                     Logging.UpdateLogFile(string.Format("LsaAddAccountRights result: {0}", result));
                     winErrorCode = LsaNtStatusToWinError(result);
@@ -165,8 +166,8 @@ namespace InstallerUtilities {
                     // succeeded.
                     LsaClose(policyHandle);
                 }
-                FreeSid(pSid);
             }
+            Marshal.FreeHGlobal(pSid);
             return winErrorCode;
         }
 

@@ -121,10 +121,15 @@ namespace InstallerUtilities
             methodParameters["Name"] = shareName;
             methodParameters["Description"] = description;
 
-            // Only Path, Type, Name and Description are supplied. The method result returned by
-            // Create is not examined, and any exception from the folder or WMI calls propagates to
-            // the caller.
-            managementClass.InvokeMethod("Create", methodParameters, null);
+            // Only Path, Type, Name and Description are supplied. A non-zero ReturnValue from
+            // Create is thrown as an exception, and any exception from the folder or WMI calls
+            // propagates to the caller.
+            ManagementBaseObject outParameters = managementClass.InvokeMethod("Create", methodParameters, null);
+            uint returnValue = Convert.ToUInt32(outParameters["ReturnValue"]);
+            if(returnValue != 0)
+            {
+                throw new Exception(string.Format("Win32_Share.Create failed with return value {0}", returnValue));
+            }
         }
 
         public int IsTCPPortInUse(int port)

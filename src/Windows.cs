@@ -64,7 +64,10 @@ namespace InstallerUtilities
       {
         caption = Localization.L.Instance.__("KEY_TITLE_INSTALLER_UTILITIES");
       }
-      System.Windows.Forms.MessageBox.Show(CreateTopMostWindow(), message, caption);
+      using (var owner = (System.Windows.Forms.Form)CreateTopMostWindow())
+      {
+        System.Windows.Forms.MessageBox.Show(owner, message, caption);
+      }
     }
   }
 }
