@@ -504,7 +504,12 @@ namespace InstallerUtilities
                     Logging.UpdateLogFile("Performing replacements...");
                     foreach (string line in replacementLines)
                     {
-                        string[] parts = line.Split(new string[] { "|||" }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] parts = line.Split(new string[] { "|||" }, StringSplitOptions.None);
+                        if (parts.Length < 2)
+                        {
+                            Logging.UpdateLogFile("No '|||' in line '" + line + "' - continuing...");
+                            continue;
+                        }
 
                         string textToFind = parts[0];
                         string replacementText = parts[1];
@@ -579,7 +584,7 @@ namespace InstallerUtilities
                 }
 
                 Logging.UpdateLogFile("Copying '" + webConfigFilePath + "' to '" + backupFilePath + "'...");
-                File.Copy(webConfigFilePath, backupFilePath);
+                File.Copy(webConfigFilePath, backupFilePath, true);
 
             }
             catch (Exception ex)
@@ -658,11 +663,14 @@ namespace InstallerUtilities
                     Logging.UpdateLogFile("Backup directory already exists");
                 }
                  
-                //move current web.config file to backup file path...
+                //move current web.config file to backup file path (copy it when no new file replaces it)...
                 if (!File.Exists(backupFilePath))
                 {
                     Logging.UpdateLogFile("Moving current web.config file to backup folder...");
-                    File.Move(webConfigFilePath, backupFilePath);
+                    if (String.IsNullOrEmpty(webConfigFileNewPath))
+                        File.Copy(webConfigFilePath, backupFilePath);
+                    else
+                        File.Move(webConfigFilePath, backupFilePath);
                 }
                 else
                 {
@@ -673,7 +681,7 @@ namespace InstallerUtilities
                 if (!String.IsNullOrEmpty(webConfigFileNewPath))
                 {
                     Logging.UpdateLogFile("Copying new web.config file...");
-                    File.Copy(webConfigFileNewPath, webConfigFilePath);
+                    File.Copy(webConfigFileNewPath, webConfigFilePath, true);
                 }
                 else
                 {

@@ -21,14 +21,16 @@ namespace InstallerUtilities
 
 		private static void UpdateExistingElementsAndAttribsRecurse (System.Xml.XmlNodeList fromNodes, System.Xml.XmlNode toParentNode)
 		{
-      int iSameElementIndex = -1;
-      System.Xml.XmlNode lastMatchedSourceNode = null;
 			foreach (System.Xml.XmlNode node in fromNodes)
 			{
 				if (node.NodeType == System.Xml.XmlNodeType.Element)
 				{
-          iSameElementIndex = (lastMatchedSourceNode != null) && node.Name.Equals(lastMatchedSourceNode.Name, StringComparison.InvariantCultureIgnoreCase) && (node.NamespaceURI == lastMatchedSourceNode.NamespaceURI) ? iSameElementIndex + 1 : 0;
-          lastMatchedSourceNode = node;
+          // count the same-named elements before this one, as the destination's are counted
+          int iSameElementIndex = 0;
+          for (System.Xml.XmlNode sibling = node.PreviousSibling; sibling != null; sibling = sibling.PreviousSibling)
+          {
+            if (sibling.NodeType == System.Xml.XmlNodeType.Element && node.Name.Equals(sibling.Name, StringComparison.InvariantCultureIgnoreCase) && (node.NamespaceURI == sibling.NamespaceURI)) ++iSameElementIndex;
+          }
 
           //look for a matching element
           System.Xml.XmlNode matchingDestinationNode;
@@ -59,7 +61,7 @@ namespace InstallerUtilities
             // create and append element
             try
             {
-              matchingDestinationNode = (System.Xml.XmlNode)toParentNode.AppendChild(toParentNode.OwnerDocument.CreateElement(node.Name));
+              matchingDestinationNode = (System.Xml.XmlNode)toParentNode.AppendChild(toParentNode.OwnerDocument.CreateElement(node.Name, node.NamespaceURI));
             }
             catch (Exception ex)
             {

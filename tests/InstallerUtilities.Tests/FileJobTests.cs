@@ -197,8 +197,9 @@ namespace InstallerUtilities.Tests
         {
             string existing = PathIn("web.config");
             string merge = PathIn("merge.config");
-            File.WriteAllText(existing, "<configuration><appSettings><add key=\"a\" value=\"1\" /><add key=\"keep\" value=\"k\" /></appSettings></configuration>");
-            File.WriteAllText(merge, "<configuration><appSettings><add key=\"a\" value=\"2\" /><add key=\"b\" value=\"3\" /></appSettings></configuration>");
+            const string binding = "<runtime><assemblyBinding xmlns=\"urn:schemas-microsoft-com:asm.v1\">";
+            File.WriteAllText(existing, "<configuration><appSettings><add key=\"a\" value=\"1\" /><add key=\"keep\" value=\"k\" /></appSettings>" + binding + "</assemblyBinding></runtime></configuration>");
+            File.WriteAllText(merge, "<configuration><appSettings><add key=\"a\" value=\"2\" /><add key=\"b\" value=\"3\" /></appSettings>" + binding + "<dependentAssembly /></assemblyBinding></runtime></configuration>");
 
             Assert.Equal(1, new WebConfig().MergeWebConfigContents(existing + ";" + merge));
 
@@ -207,6 +208,7 @@ namespace InstallerUtilities.Tests
             Assert.Equal("2", doc.SelectSingleNode("//add[@key='a']/@value").Value);
             Assert.Equal("k", doc.SelectSingleNode("//add[@key='keep']/@value").Value);
             Assert.Equal("3", doc.SelectSingleNode("//add[@key='b']/@value").Value);
+            Assert.Equal("urn:schemas-microsoft-com:asm.v1", doc.SelectSingleNode("//*[local-name()='dependentAssembly']").NamespaceURI);
             Assert.False(File.Exists(merge));
         }
 
@@ -229,10 +231,10 @@ namespace InstallerUtilities.Tests
             string target = PathIn("app.txt");
             string replacements = PathIn("replacements.txt");
             File.WriteAllText(target, "alpha beta alpha");
-            File.WriteAllLines(replacements, new[] { "alpha|||omega", "gamma|||delta" });
+            File.WriteAllLines(replacements, new[] { "alpha|||omega", "", "gamma|||delta", " beta|||" });
 
             Assert.Equal(1, new WebConfig().TextFileReplacements(target + ";" + replacements));
-            Assert.Equal("omega beta omega", File.ReadAllText(target));
+            Assert.Equal("omega omega", File.ReadAllText(target));
             Assert.False(File.Exists(replacements));
             Assert.Equal(0, new WebConfig().TextFileReplacements(target));
         }
@@ -269,6 +271,17 @@ namespace InstallerUtilities.Tests
                 "<add key=\"errorLogMaximumDays\" value=\"30\" />"
             }, File.ReadAllLines(Path.Combine(site, "web.config")));
             Assert.True(File.Exists(Path.Combine(site, "Backup", DateTime.Now.ToString("yyyyMMdd") + "_web.config.old")));
+
+            // Today's backup exists now: a second run replaces web.config all the same.
+            File.WriteAllText(Path.Combine(source, "web.config"), "<add key=\"other\" value=\"newer\" />\n");
+            Assert.Equal(1, new WebConfig().ReplaceWebConfigFile(site + ";" + source));
+            Assert.Equal(new[] { "<add key=\"other\" value=\"newer\" />" }, File.ReadAllLines(Path.Combine(site, "web.config")));
+
+            // No new file: web.config stays in place and is backed up.
+            string kept = WebConfig("kept", "<add key=\"serialNumber\" value=\"SN-KEPT\" />\n");
+            Assert.Equal(1, new WebConfig().ReplaceWebConfigFile(kept + ";"));
+            Assert.Equal("<add key=\"serialNumber\" value=\"SN-KEPT\" />", File.ReadAllLines(Path.Combine(kept, "web.config")).Single());
+            Assert.True(File.Exists(Path.Combine(kept, "Backup", DateTime.Now.ToString("yyyyMMdd") + "_web.config.old")));
         }
 
         [Fact]
