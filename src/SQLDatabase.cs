@@ -310,6 +310,7 @@ namespace InstallerUtilities
                         Logging.UpdateLogFile("Restore failed: " + Windows.GetExceptionMessages(ex20));
                         Windows.ShowMessage(
                             $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex20)}");
+                        return 0;
                     }
 
                     Logging.UpdateLogFile("Database restore complete!");
@@ -746,7 +747,7 @@ namespace InstallerUtilities
                                     if (updateDs.Tables.Count > 0)
                                     {
                                         DataRow updateRow = updateDs.Tables[0].Rows[0];
-                                        Logging.UpdateLogFile("Result: " + row[updateDs.Tables[0].Columns[0]].ToString());
+                                        Logging.UpdateLogFile("Result: " + updateRow[updateDs.Tables[0].Columns[0]].ToString());
                                     }
                                 }
                                 catch (Exception ex)
@@ -931,8 +932,10 @@ namespace InstallerUtilities
                 try
                 {                    
                     Logging.UpdateLogFile($"Writing result to '{"SOFTWARE\\Fluke\\METTEAM\\MySettings"}' key in the registry...");
-                    var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Fluke\\METTEAM\\MySettings");
-                    key.SetValue("DB_VERSION_RESULT", $"{result}");
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Fluke\\METTEAM\\MySettings"))
+                    {
+                        key.SetValue("DB_VERSION_RESULT", $"{result}");
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -77,7 +77,7 @@ namespace InstallerUtilities.Tests
         [Fact]
         public void RestoreDatabaseReportsWhatTheServerRefuses()
         {
-            Assert.Equal(1, new SQLDatabase().RestoreDatabase($"{Instance};{Database};/backups;app.bak;{Login}"));
+            Assert.Equal(0, new SQLDatabase().RestoreDatabase($"{Instance};{Database};/backups;app.bak;{Login}"));
             Assert.Contains(Ui.Messages, m => m.Contains("SELECT physical_name FROM sys.master_files"));
             Assert.Contains(Ui.Messages, m => m.Contains($"RESTORE DATABASE [{Database}] FROM DISK = N'{Path.Combine("/backups", "app.bak")}' WITH REPLACE, MOVE N'METTEAM_Data'"));
 
