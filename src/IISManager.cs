@@ -135,6 +135,9 @@ namespace InstallerUtilities
             {
                 Logging.UpdateLogFile("Configuring STAThread action...");
                 action();
+                // The action has already run its own dialog loop: the dispatcher only drains what
+                // is left queued, then shuts down so the thread ends.
+                Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
                 Dispatcher.Run();
             });
             t.SetApartmentState(ApartmentState.STA);
@@ -244,7 +247,7 @@ namespace InstallerUtilities
                         store.Open(OpenFlags.ReadWrite);
                         Logging.UpdateLogFile($"Certificates already in store: {store.Certificates.Count}");
                         Logging.UpdateLogFile("Reading certificate file...");
-                        var c = new X509Certificate2(certFile, password);
+                        var c = new X509Certificate2(certFile, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                         Logging.UpdateLogFile("Adding certificate to store...");
                         store.Add(c);
                         Logging.UpdateLogFile($"Certificates now in store: {store.Certificates.Count}");
@@ -896,6 +899,7 @@ namespace InstallerUtilities
             {
                 if (parts[1].StartsWith("{"))
                 {
+                    pool.Recycling.PeriodicRestart.Schedule.Clear();
                     int i = 0;
                     while (++i < parts.Length)
                     {
@@ -1047,6 +1051,7 @@ namespace InstallerUtilities
                     if (retryCounter >= 5)
                     {
                         Logging.UpdateLogFile("Unable to set application pool identity settings!");
+                        return false;
                     }
 
                     return true;

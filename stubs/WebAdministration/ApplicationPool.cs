@@ -101,6 +101,8 @@ namespace Microsoft.Web.Administration
             return new Schedule(entry);
         }
 
+        public void Clear() => _schedule.Elements("add").Remove();
+
         public IEnumerator<Schedule> GetEnumerator() => _schedule.Elements("add").Select(e => new Schedule(e)).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -187,6 +187,8 @@ namespace InstallerUtilities.Tests
 
             Assert.True(IISManager.SetAppPoolRecyclingSettings(Pool + ";{60;120}"));
             Assert.Equal("{60;120}", IISManager.GetAppPoolRecyclingSettings(Pool));
+            Assert.True(IISManager.SetAppPoolRecyclingSettings(Pool + ";{180}"));
+            Assert.Equal("{180}", IISManager.GetAppPoolRecyclingSettings(Pool));
 
             Assert.False(IISManager.SetAppPoolRecyclingSettings("No Pool;600"));
             Assert.Equal("1740", IISManager.GetAppPoolRecyclingSettings("No Pool"));
