@@ -132,9 +132,9 @@ namespace InstallerUtilities.Localization
             foreach (var s in subs)
             {
                 string find;
-                var replace = s.ToString();
+                var replace = Convert.ToString(s);
 
-                if (s is string)
+                if (s is string || s == null)
                     find = "%s";
                 else if (s is uint)
                     find = "%u";
