@@ -245,7 +245,7 @@ namespace InstallerUtilities
                         server.ConnectionContext.ConnectionString = string.Format(trustedConnectionString,
                             serverInstance, "master");
 
-                    Logging.UpdateLogFile($"Connecting to the server...");
+                    Logging.UpdateLogFile("Connecting to the server...");
                     server.ConnectionContext.Connect();
 
                     Logging.UpdateLogFile("Getting master database...");
@@ -264,11 +264,11 @@ namespace InstallerUtilities
                             Logging.UpdateLogFile("Result: " + mdfFilepath);
                         }
                     }
-                    catch (Exception ex16)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex16));
+                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
                         Windows.ShowMessage(
-                            $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", mdfTextCommand)} {Windows.GetExceptionMessages(ex16)}");
+                            $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", mdfTextCommand)} {Windows.GetExceptionMessages(ex)}");
                     }
 
                     var ldfTextCommand = $"SELECT physical_name FROM sys.master_files WHERE name = N'{EscapeSqlLiteral(databaseName)}_log';";
@@ -284,11 +284,11 @@ namespace InstallerUtilities
                             Logging.UpdateLogFile("Result: " + ldfFilepath);
                         }
                     }
-                    catch (Exception ex18)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex18));
+                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
                         Windows.ShowMessage(
-                            $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", ldfTextCommand)} {Windows.GetExceptionMessages(ex18)}");
+                            $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", ldfTextCommand)} {Windows.GetExceptionMessages(ex)}");
                     }
 
                     // Restore the database
@@ -305,19 +305,19 @@ namespace InstallerUtilities
                             Logging.UpdateLogFile("Result: " + row[restoreDataSet.Tables[0].Columns[0]].ToString());
                         }
                     }
-                    catch (Exception ex20)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Restore failed: " + Windows.GetExceptionMessages(ex20));
+                        Logging.UpdateLogFile("Restore failed: " + Windows.GetExceptionMessages(ex));
                         Windows.ShowMessage(
-                            $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex20)}");
+                            $"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                         return 0;
                     }
 
                     Logging.UpdateLogFile("Database restore complete!");
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_RESTORE_DATABASE", Path.Combine(path, backup), databaseName, serverInstance)}  {Windows.GetExceptionMessages(ex4)}");
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_RESTORE_DATABASE", Path.Combine(path, backup), databaseName, serverInstance)}  {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -374,7 +374,7 @@ namespace InstallerUtilities
 
                     Logging.UpdateLogFile("Connecting...");
                     server.ConnectionContext.Connect();
-                    Microsoft.SqlServer.Management.Smo.Database db = server.Databases[databaseName];
+                    Database db = server.Databases[databaseName];
 
                     dataToUpdate.Add("Reports - Default Reports directory", reportRootPath + "\\Reports");
                     dataToUpdate.Add("Reports - Default System directory", reportRootPath + "\\System");
@@ -393,17 +393,17 @@ namespace InstallerUtilities
                                 Logging.UpdateLogFile("Result: " + row[dataSet.Tables[0].Columns[0]].ToString());
                             }
                         }
-                        catch (Exception ex24)
+                        catch (Exception ex)
                         {
-                            Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex24));
-                            Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex24)}");
+                            Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                            Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex2));
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_REPORT_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_REPORT_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -461,7 +461,7 @@ namespace InstallerUtilities
 
                     Logging.UpdateLogFile("Connecting...");
                     server.ConnectionContext.Connect();
-                    Microsoft.SqlServer.Management.Smo.Database db = server.Databases[databaseName];
+                    Database db = server.Databases[databaseName];
 
                     dataToUpdate.Add("Reports - Customer Portal reports directory", reportRootPath + "\\Customer Portal");
                     dataToUpdate.Add("Reports - Customer Portal system directory", reportRootPath + "\\System");
@@ -480,17 +480,17 @@ namespace InstallerUtilities
                                 Logging.UpdateLogFile("Result: " + row[dataSet.Tables[0].Columns[0]].ToString());
                             }
                         }
-                        catch (Exception ex24)
+                        catch (Exception ex)
                         {
-                            Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex24));
-                            Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex24)}");
+                            Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                            Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex2));
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_REPORT_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_REPORT_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -550,7 +550,7 @@ namespace InstallerUtilities
 
                     Logging.UpdateLogFile("Connecting...");
                     server.ConnectionContext.Connect();
-                    Microsoft.SqlServer.Management.Smo.Database db = server.Databases[databaseName];
+                    Database db = server.Databases[databaseName];
                     string commandText = string.Empty;
 
                     try
@@ -565,16 +565,16 @@ namespace InstallerUtilities
                             Logging.UpdateLogFile(string.Format("Result: {0}", row[dataSet.Tables[0].Columns[0]]));
                         }
                     }
-                    catch (Exception ex20)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex20));
-                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex20)}");
+                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex2));
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_MOBILE_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_MOBILE_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -653,17 +653,17 @@ namespace InstallerUtilities
                                 Logging.UpdateLogFile("Result: " + row[dataSet.Tables[0].Columns[0]].ToString());
                             }
                         }
-                        catch (Exception ex24)
+                        catch (Exception ex)
                         {
-                            Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex24));
-                            Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex24)}");
+                            Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                            Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex2));
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_IMPORT_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_IMPORT_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -758,10 +758,10 @@ namespace InstallerUtilities
                             }
                         }
                     }
-                    catch (Exception exx)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(exx));
-                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(exx)}");
+                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                     }
 
                     commandText = "UPDATE Servers SET cReferenceNumber='" + EscapeSqlLiteral(serialNumber) + "', cExportLocation='" + EscapeSqlLiteral(installDate) + "' WHERE cStatus='Active';";
@@ -777,17 +777,17 @@ namespace InstallerUtilities
                             Logging.UpdateLogFile(string.Format("Result: {0}", row[dataSet.Tables[0].Columns[0]]));
                         }
                     }
-                    catch (Exception ex20)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex20));
-                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex20)}");
+                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", commandText)} {Windows.GetExceptionMessages(ex)}");
                         return 0;
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex2));
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_SERNUM_DATE_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_UPDATE_SERNUM_DATE_PROPS", databaseName, serverInstance)} {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -865,7 +865,7 @@ namespace InstallerUtilities
                         server.ConnectionContext.ConnectionString = string.Format(trustedConnectionString,
                             serverInstance, databaseName);
 
-                    Logging.UpdateLogFile($"Connecting...");
+                    Logging.UpdateLogFile("Connecting...");
                     server.ConnectionContext.Connect();
 
                     Logging.UpdateLogFile("Getting database...");
@@ -873,8 +873,8 @@ namespace InstallerUtilities
 
                     try
                     {
-                        Logging.UpdateLogFile($"Querying active version record...");
-                        dataSet = db.ExecuteWithResults($"SELECT cVersion FROM Version WHERE lActive=-1;");
+                        Logging.UpdateLogFile("Querying active version record...");
+                        dataSet = db.ExecuteWithResults("SELECT cVersion FROM Version WHERE lActive=-1;");
 
                         if (dataSet.Tables.Count > 0)
                         {
@@ -911,12 +911,12 @@ namespace InstallerUtilities
                     }
                     catch (Exception ex)
                     {
-                        Logging.UpdateLogFile($"Unable to execute the query '{@"SELECT cVersion FROM Version WHERE lActive=-1;"}': {Windows.GetExceptionMessages(ex)}");
+                        Logging.UpdateLogFile($"Unable to execute the query 'SELECT cVersion FROM Version WHERE lActive=-1;': {Windows.GetExceptionMessages(ex)}");
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile($"Unable to locate the Version table in database '{databaseName}' in the SQL Server instance '{serverInstance}': {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile($"Unable to locate the Version table in database '{databaseName}' in the SQL Server instance '{serverInstance}': {Windows.GetExceptionMessages(ex)}");
                 }
                 finally
                 {
@@ -931,7 +931,7 @@ namespace InstallerUtilities
                 // Store the result in the registry
                 try
                 {                    
-                    Logging.UpdateLogFile($"Writing result to '{"SOFTWARE\\Fluke\\METTEAM\\MySettings"}' key in the registry...");
+                    Logging.UpdateLogFile($"Writing result to 'SOFTWARE\\Fluke\\METTEAM\\MySettings' key in the registry...");
                     using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Fluke\\METTEAM\\MySettings"))
                     {
                         key.SetValue("DB_VERSION_RESULT", $"{result}");
@@ -939,7 +939,7 @@ namespace InstallerUtilities
                 }
                 catch (Exception ex)
                 {
-                    Logging.UpdateLogFile($"Unable to write result to the '{"SOFTWARE\\Fluke\\METTEAM\\MySettings"}' key in the registry: {Windows.GetExceptionMessages(ex)}");
+                    Logging.UpdateLogFile($"Unable to write result to the 'SOFTWARE\\Fluke\\METTEAM\\MySettings' key in the registry: {Windows.GetExceptionMessages(ex)}");
                 }
             }
             catch (Exception ex)
@@ -1091,16 +1091,16 @@ namespace InstallerUtilities
                             Logging.UpdateLogFile($"Result: {row[ds.Tables[0].Columns[0]]}");
                         }
                     }
-                    catch (Exception ex20)
+                    catch (Exception ex)
                     {
-                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex20));
-                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", textCommand)} {Windows.GetExceptionMessages(ex20)}");
+                        Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                        Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_EXECUTE_COMMAND", textCommand)} {Windows.GetExceptionMessages(ex)}");
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex2));
-                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_SET_DB_OWNER", db, inst)} {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile("Failed: " + Windows.GetExceptionMessages(ex));
+                    Windows.ShowMessage($"{L.Instance.__("KEY_MSG_CANNOT_SET_DB_OWNER", db, inst)} {Windows.GetExceptionMessages(ex)}");
                     return 0;
                 }
                 finally
@@ -1151,7 +1151,7 @@ namespace InstallerUtilities
                         server.ConnectionContext.ConnectionString = string.Format(trustedConnectionString,
                             serverInstance, databaseName);
 
-                    Logging.UpdateLogFile($"Connecting...");
+                    Logging.UpdateLogFile("Connecting...");
                     server.ConnectionContext.Connect();
 
                     Logging.UpdateLogFile("Getting database...");
@@ -1159,8 +1159,8 @@ namespace InstallerUtilities
 
                     try
                     {
-                        Logging.UpdateLogFile($"Querying edition information...");
-                        dataSet = db.ExecuteWithResults($"SELECT @@Version;");
+                        Logging.UpdateLogFile("Querying edition information...");
+                        dataSet = db.ExecuteWithResults("SELECT @@Version;");
 
                         if (dataSet.Tables.Count > 0)
                         {
@@ -1196,12 +1196,12 @@ namespace InstallerUtilities
                     }
                     catch (Exception ex)
                     {
-                        Logging.UpdateLogFile($"Unable to execute the query '{@"SELECT @@Version;"}': {Windows.GetExceptionMessages(ex)}");
+                        Logging.UpdateLogFile($"Unable to execute the query 'SELECT @@Version;': {Windows.GetExceptionMessages(ex)}");
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.UpdateLogFile($"Unable to locate the table in database '{serverInstance}' in the SQL Server instance '{serverInstance}': {Windows.GetExceptionMessages(ex2)}");
+                    Logging.UpdateLogFile($"Unable to locate the table in database '{serverInstance}' in the SQL Server instance '{serverInstance}': {Windows.GetExceptionMessages(ex)}");
                 }
                 finally
                 {
