@@ -425,11 +425,11 @@ namespace InstallerUtilities
                 return 0;
             }
 
-            XmlDocument existingDocIntl = null;
+            XmlDocument mergedDoc = null;
             
             try
             {
-                existingDocIntl = XmlDocumentMergeController.MergeDocuments(mergeDoc, existingDoc);
+                mergedDoc = XmlDocumentMergeController.MergeDocuments(mergeDoc, existingDoc);
                 Logging.UpdateLogFile("Files merged successfully!");
             }
             catch (Exception ex)
@@ -441,7 +441,7 @@ namespace InstallerUtilities
             try
             {
                 Logging.UpdateLogFile("Saving file...");
-                existingDocIntl.Save(existingFilePath);
+                mergedDoc.Save(existingFilePath);
             }
             catch (Exception ex)
             {
@@ -695,8 +695,8 @@ namespace InstallerUtilities
                 //and now overwrite settings in the new file with the old
                 //values (connection strings, serial number, registration
                 //email, endpoint address and error log settings...)
-                string dbLine = string.Empty;
-                string dbLine2 = string.Empty;
+                string adConnectionLine = string.Empty;
+                string metteamContextLine = string.Empty;
                 string mettrackdbLine = string.Empty;
                 string serialNumberLine = string.Empty;
                 string registrationEmailLine = string.Empty;
@@ -717,18 +717,18 @@ namespace InstallerUtilities
                         mettrackdbLine = line;
                         continue;
                     }
-                    else if (line.ToLower().Contains("name=\"metteamcontext\"") && String.IsNullOrEmpty(dbLine2))
+                    else if (line.ToLower().Contains("name=\"metteamcontext\"") && String.IsNullOrEmpty(metteamContextLine))
                     {
                         //found line - save the connection string...
                         Logging.UpdateLogFile("Found - metteamcontext line: " + line);
-                        dbLine2 = line;
+                        metteamContextLine = line;
                         continue;
                     }
-                    else if (line.ToLower().Contains("name=\"adconnection\"") && String.IsNullOrEmpty(dbLine))
+                    else if (line.ToLower().Contains("name=\"adconnection\"") && String.IsNullOrEmpty(adConnectionLine))
                     {
                         //found line - save the connection string...
                         Logging.UpdateLogFile("Found - adconnection line: " + line);
-                        dbLine = line;
+                        adConnectionLine = line;
                         continue;
                     }
                     else if (line.ToLower().Contains("key=\"serialnumber\"") && String.IsNullOrEmpty(serialNumberLine))
@@ -784,10 +784,10 @@ namespace InstallerUtilities
                 }
 
                 Logging.UpdateLogFile("Updating contents of new web.config file...");
-                List<string> NewFileLines = new List<string>(File.ReadAllLines(webConfigFilePath));
+                List<string> newFileLines = new List<string>(File.ReadAllLines(webConfigFilePath));
                 StringBuilder newWebConfigFileContents = new StringBuilder();
 
-                foreach (string line in NewFileLines)
+                foreach (string line in newFileLines)
                 {
                     if (line.ToLower().Contains("name=\"mettrack_dev\"") && !String.IsNullOrEmpty(mettrackdbLine))
                     {
@@ -813,21 +813,21 @@ namespace InstallerUtilities
                         newWebConfigFileContents.AppendLine(replacementLine);
                         mettrackdbLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("name=\"metteamcontext\"") && !String.IsNullOrEmpty(dbLine2))
+                    else if (line.ToLower().Contains("name=\"metteamcontext\"") && !String.IsNullOrEmpty(metteamContextLine))
                     {
                         //replacement line found
-                        Logging.UpdateLogFile("Found - Replacing metteamcontext connection string line: " + line + " => " + dbLine2);
+                        Logging.UpdateLogFile("Found - Replacing metteamcontext connection string line: " + line + " => " + metteamContextLine);
                         //write out the line..
-                        newWebConfigFileContents.AppendLine(dbLine2);
-                        dbLine2 = String.Empty;
+                        newWebConfigFileContents.AppendLine(metteamContextLine);
+                        metteamContextLine = String.Empty;
                     }
-                    else if (line.ToLower().Contains("name=\"adconnection\"") && !String.IsNullOrEmpty(dbLine))
+                    else if (line.ToLower().Contains("name=\"adconnection\"") && !String.IsNullOrEmpty(adConnectionLine))
                     {
                         //replacement line found
-                        Logging.UpdateLogFile("Found - Replacing AD connection line: " + line + " => " + dbLine);
+                        Logging.UpdateLogFile("Found - Replacing AD connection line: " + line + " => " + adConnectionLine);
                         //write out the line..
-                        newWebConfigFileContents.AppendLine(dbLine);
-                        dbLine = String.Empty;
+                        newWebConfigFileContents.AppendLine(adConnectionLine);
+                        adConnectionLine = String.Empty;
                     }
                     else if (line.ToLower().Contains("key=\"serialnumber\"") && !String.IsNullOrEmpty(serialNumberLine))
                     {

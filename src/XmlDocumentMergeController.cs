@@ -61,7 +61,7 @@ namespace InstallerUtilities
             // create and append element
             try
             {
-              matchingDestinationNode = (System.Xml.XmlNode)toParentNode.AppendChild(toParentNode.OwnerDocument.CreateElement(node.Name, node.NamespaceURI));
+              matchingDestinationNode = toParentNode.AppendChild(toParentNode.OwnerDocument.CreateElement(node.Name, node.NamespaceURI));
             }
             catch (Exception ex)
             {
@@ -78,14 +78,14 @@ namespace InstallerUtilities
           // copy source attributes onto matching node, adding those it lacks
           foreach (System.Xml.XmlAttribute attrib in node.Attributes)
           {
-            System.Xml.XmlAttribute fromAttrib = matchingDestinationNode.Attributes[attrib.Name];
+            System.Xml.XmlAttribute toAttrib = matchingDestinationNode.Attributes[attrib.Name];
 
-            if (fromAttrib == null)
+            if (toAttrib == null)
             {
-              fromAttrib = matchingDestinationNode.Attributes.Append(matchingDestinationNode.OwnerDocument.CreateAttribute(attrib.Name));
+              toAttrib = matchingDestinationNode.Attributes.Append(matchingDestinationNode.OwnerDocument.CreateAttribute(attrib.Name));
             }
 
-            fromAttrib.InnerText = attrib.InnerText;
+            toAttrib.InnerText = attrib.InnerText;
           }
           ((System.Xml.XmlElement)matchingDestinationNode).IsEmpty = !matchingDestinationNode.HasChildNodes;
 					UpdateExistingElementsAndAttribsRecurse(node.ChildNodes, matchingDestinationNode);
@@ -104,25 +104,25 @@ namespace InstallerUtilities
 			return null;
 		}
 
-		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode nodeName)
+		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode sourceNode)
 		{
-			return SelectSingleNodeMatchingNamespaceURI(node, nodeName, null);
+			return SelectSingleNodeMatchingNamespaceURI(node, sourceNode, null);
 		}
-		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode nodeName, int iSameElement)
+		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode sourceNode, int iSameElement)
 		{
-      return SelectSingleNodeMatchingNamespaceURI(node, nodeName, null, iSameElement);
+      return SelectSingleNodeMatchingNamespaceURI(node, sourceNode, null, iSameElement);
 		}
-		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode nodeName, System.Xml.XmlAttribute keyAttrib)
+		private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI (System.Xml.XmlNode node, System.Xml.XmlNode sourceNode, System.Xml.XmlAttribute keyAttrib)
 		{
-			return SelectSingleNodeMatchingNamespaceURI(node, nodeName, keyAttrib, 0);
+			return SelectSingleNodeMatchingNamespaceURI(node, sourceNode, keyAttrib, 0);
 		}
-    private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI(System.Xml.XmlNode node, System.Xml.XmlNode nodeName, System.Xml.XmlAttribute keyAttrib, int iSameElement)
+    private static System.Xml.XmlNode SelectSingleNodeMatchingNamespaceURI(System.Xml.XmlNode node, System.Xml.XmlNode sourceNode, System.Xml.XmlAttribute keyAttrib, int iSameElement)
 		{
 			System.Xml.XmlNode returnNode = null;
       int iElemCount = -1;
 			foreach (System.Xml.XmlNode child in node.ChildNodes)
 			{
-				if (child.Name.Equals(nodeName.Name, StringComparison.InvariantCultureIgnoreCase) && child.NamespaceURI.Equals(nodeName.NamespaceURI, StringComparison.InvariantCultureIgnoreCase))
+				if (child.Name.Equals(sourceNode.Name, StringComparison.InvariantCultureIgnoreCase) && child.NamespaceURI.Equals(sourceNode.NamespaceURI, StringComparison.InvariantCultureIgnoreCase))
 				{
           ++iElemCount;
 
@@ -139,10 +139,10 @@ namespace InstallerUtilities
           }
           else if (keyAttrib != null && keyAttrib.Name.Equals("type", StringComparison.InvariantCultureIgnoreCase) && child.Attributes[keyAttrib.Name] != null)
 					{
-            System.Text.RegularExpressions.Match a = _typeParsePattern.Match(child.Attributes[keyAttrib.Name].InnerText);
-            System.Text.RegularExpressions.Match b = _typeParsePattern.Match(keyAttrib.InnerText);
+            System.Text.RegularExpressions.Match childTypeMatch = _typeParsePattern.Match(child.Attributes[keyAttrib.Name].InnerText);
+            System.Text.RegularExpressions.Match keyTypeMatch = _typeParsePattern.Match(keyAttrib.InnerText);
 
-            if (a.Success && b.Success && a.Result("$1") == b.Result("$1"))
+            if (childTypeMatch.Success && keyTypeMatch.Success && childTypeMatch.Result("$1") == keyTypeMatch.Result("$1"))
 						{
 							returnNode = child;
 						}
