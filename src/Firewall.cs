@@ -18,12 +18,9 @@ namespace InstallerUtilities
 
             // Declared before the try so the catch block can name the rule; if the input fails to
             // split, the message shows an empty name.
-            string         strPUTPort
-                           = string.Empty;
-            string         strPUTRuleName
-                           = string.Empty;
-            string         strPUTRuleDescription
-                           = string.Empty;
+            string port = string.Empty;
+            string ruleName = string.Empty;
+            string ruleDescription = string.Empty;
 
             try
             {
@@ -32,25 +29,25 @@ namespace InstallerUtilities
                 // description. With fewer fields, indexing throws, which is caught below and
                 // returns 0. Extra fields are ignored, and the port text is passed on unchecked.
                 string[] args = customActionData.Split(';');
-                strPUTPort = args[0];
-                strPUTRuleName = args[1];
-                strPUTRuleDescription = args[2];
+                port = args[0];
+                ruleName = args[1];
+                ruleDescription = args[2];
                 Logging.UpdateLogFile(string.Format("Rule: '{0}' - '{1}' on port {2}",
-                                                    strPUTRuleName,
-                                                    strPUTRuleDescription,
-                                                    strPUTPort));
+                                                    ruleName,
+                                                    ruleDescription,
+                                                    port));
 
                 // The rule is only a detached COM object until it is added to the policy's rule
                 // collection at the end.
                 Type t = Type.GetTypeFromProgID("HNetCfg.FWRule");
                 INetFwRule rule = (INetFwRule)Activator.CreateInstance(t);
-                rule.Name              = strPUTRuleName;
-                rule.Description       = strPUTRuleDescription;
+                rule.Name              = ruleName;
+                rule.Description       = ruleDescription;
                 rule.Grouping          = "Selmetra Calibration Software";
                 // Protocol has to be set before LocalPorts, because the firewall API rejects local
                 // ports on a rule that has no TCP or UDP protocol.
                 rule.Protocol          = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
-                rule.LocalPorts        = strPUTPort;
+                rule.LocalPorts        = port;
                 // Together with InterfaceTypes "All", this admits traffic from any remote address
                 // on every kind of network interface.
                 rule.RemoteAddresses   = "*";
@@ -70,7 +67,7 @@ namespace InstallerUtilities
                 Logging.UpdateLogFile(string.Format("EXCEPTION: {0}", Windows.GetExceptionMessages(ex)));
                 
                 Windows.ShowMessage(Localization.L.Instance.__("KEY_MSG_CANNOT_CREATE_FIREWALL_RULE",
-                                                               strPUTRuleName)
+                                                               ruleName)
                                     + " "
                                     + Windows.GetExceptionMessages(ex));
                 // 0 tells the caller the rule was not created; the user has already seen why.

@@ -97,18 +97,18 @@ namespace InstallerUtilities {
             LookupAccountName(String.Empty, accountName, pSid, ref cbSid, domainName, ref cbDomainName, ref use);
             domainName = new StringBuilder(cbDomainName);
             pSid = Marshal.AllocHGlobal(cbSid);
-            var bRtnBool = LookupAccountName(String.Empty, accountName, pSid, ref cbSid, domainName, ref cbDomainName, ref use);
+            var lookupSucceeded = LookupAccountName(String.Empty, accountName, pSid, ref cbSid, domainName, ref cbDomainName, ref use);
             // Read right after the second lookup, before the logging calls below run other Win32
             // code that could overwrite the stored last error.
             var lookupError = Marshal.GetLastWin32Error();
 
-            Logging.UpdateLogFile(string.Format("LookupAccountName result = {0}", bRtnBool));
+            Logging.UpdateLogFile(string.Format("LookupAccountName result = {0}", lookupSucceeded));
             Logging.UpdateLogFile(string.Format("IsValidSid: {0}", IsValidSid(pSid)));
             Logging.UpdateLogFile(string.Format("LookupAccountName domainName: {0}", domainName));
 
 
             // A failed lookup skips all policy work and returns the lookup's Win32 error.
-            if (!bRtnBool) {
+            if (!lookupSucceeded) {
                 winErrorCode = lookupError;
                 Logging.UpdateLogFile(string.Format("LookupAccountName failed: {0}", winErrorCode));
             } else {
@@ -136,8 +136,7 @@ namespace InstallerUtilities {
 
                 // A zero buffer and zero length name no remote system, so the policy opened is the
                 // local computer's.
-                LSA_UNICODE_STRING localsystem;
-                localsystem = new LSA_UNICODE_STRING();
+                LSA_UNICODE_STRING localsystem = new LSA_UNICODE_STRING();
 
                 IntPtr policyHandle;
                 winErrorCode = LsaNtStatusToWinError((int)LsaOpenPolicy(ref localsystem, ref objectAttributes, access, out policyHandle));

@@ -63,8 +63,8 @@ namespace InstallerUtilities
             {
                 string machineName = System.Environment.MachineName;
                 // This path is built only for the log.
-                string UNCPath = string.Format(@"{0}\{1}", machineName, share);
-                Logging.UpdateLogFile("UNC path: " + UNCPath);
+                string uncPath = string.Format(@"{0}\{1}", machineName, share);
+                Logging.UpdateLogFile("UNC path: " + uncPath);
 
                 ManagementScope scope = new ManagementScope(@"\\" + machineName + @"\root\cimv2");
                 // Backslashes are escaped before quotes so that the backslash added in front of a
@@ -78,11 +78,11 @@ namespace InstallerUtilities
 
                 // If nothing matches, result stays empty; if several objects came back, the last
                 // one would win.
-                foreach (ManagementObject share1 in searcher.Get())
+                foreach (ManagementObject shareObject in searcher.Get())
                 {
                     // A null path value would throw here and be handled by the catch, which
                     // returns an empty string.
-                    result = share1["path"].ToString();
+                    result = shareObject["path"].ToString();
                 }
 
                 Logging.UpdateLogFile(string.Format("Path: {0}", result));

@@ -18,39 +18,39 @@ namespace InstallerUtilities
 
     public static string GetExceptionMessages(Exception ex)
     {
-      string sRtn = ex.Message;
+      string messages = ex.Message;
       while (ex.InnerException != null)
       {
         ex = ex.InnerException;
-        sRtn += "\n[" + ex.Message + "]";
+        messages += "\n[" + ex.Message + "]";
       }
-      Logging.UpdateLogFile(string.Format("EXCEPTION: {0}", sRtn));
-      return sRtn;
+      Logging.UpdateLogFile(string.Format("EXCEPTION: {0}", messages));
+      return messages;
     }
 
     public static string TranslateSecurityIdentifier(string sid)
     {
-      string rtn = sid;
+      string accountName = sid;
       Logging.UpdateLogFile("Translating SID: " + sid);
 
       if (sid == "NT AUTHORITY\\SYSTEM")
       {
-        rtn = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null).Translate(typeof(NTAccount)).Value;
+        accountName = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null).Translate(typeof(NTAccount)).Value;
       }
       else if (sid == "NT AUTHORITY\\LOCAL SERVICE")
       {
-        rtn = new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null).Translate(typeof(NTAccount)).Value;
+        accountName = new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null).Translate(typeof(NTAccount)).Value;
       }
       else if (sid == "NT AUTHORITY\\NETWORK SERVICE")
       {
-        rtn = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null).Translate(typeof(NTAccount)).Value;
+        accountName = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null).Translate(typeof(NTAccount)).Value;
       }
       else if (sid == "NT AUTHORITY\\ANONYMOUS LOGON")
       {
-        rtn = new SecurityIdentifier(WellKnownSidType.AnonymousSid, null).Translate(typeof(NTAccount)).Value;
+        accountName = new SecurityIdentifier(WellKnownSidType.AnonymousSid, null).Translate(typeof(NTAccount)).Value;
       }
 
-      return rtn;
+      return accountName;
     }
 
     /// <summary>
