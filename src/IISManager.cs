@@ -35,10 +35,8 @@ namespace InstallerUtilities
                 {
                     storeName = store.Name;
                     store.Open(OpenFlags.OpenExistingOnly);
-                    var storeCerts = store.Certificates.GetEnumerator();
-                    while (storeCerts.MoveNext())
+                    foreach (var cert in store.Certificates)
                     {
-                        var cert = storeCerts.Current;
                         Logging.UpdateLogFile("Thumbprint: " + cert.Thumbprint + " Certificate: " + cert.Subject);
                     }
                     certs = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
@@ -51,10 +49,8 @@ namespace InstallerUtilities
                     {
                         storeName = store.Name;
                         store.Open(OpenFlags.OpenExistingOnly);
-                        var storeCerts = store.Certificates.GetEnumerator();
-                        while (storeCerts.MoveNext())
+                        foreach (var cert in store.Certificates)
                         {
-                            var cert = storeCerts.Current;
                             Logging.UpdateLogFile("Thumbprint: " + cert.Thumbprint + " Certificate: " + cert.Subject);
                         }
                         certs = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
@@ -91,10 +87,8 @@ namespace InstallerUtilities
                 store.Open(OpenFlags.OpenExistingOnly);
 
                 Logging.UpdateLogFile($"Certificates: {store.Certificates.Count}");
-                var storeCerts = store.Certificates.GetEnumerator();
-                while (storeCerts.MoveNext())
+                foreach (var cert in store.Certificates)
                 {
-                    var cert = storeCerts.Current;
                     Logging.UpdateLogFile("Analyzing certificate: " + cert.SubjectName.Name);
                     if (cert.NotAfter > DateTime.Now)
                     {
@@ -375,14 +369,14 @@ namespace InstallerUtilities
             var siteName = optionVals[0];
             var ip = optionVals[1];
             var port = optionVals[2];
-            var host_header = optionVals[3];
+            var hostHeader = optionVals[3];
             var protocol = optionVals[4].ToLower();
             var certThumbprint = optionVals[5];
 
             Logging.UpdateLogFile(" Website Name: '" + siteName + "'");
             Logging.UpdateLogFile(" IP Address : '" + ip + "'");
             Logging.UpdateLogFile(" Port: '" + port + "'");
-            Logging.UpdateLogFile(" Host Header: '" + host_header + "'");
+            Logging.UpdateLogFile(" Host Header: '" + hostHeader + "'");
             Logging.UpdateLogFile(" Protocol: '" + protocol + "'");
             Logging.UpdateLogFile(" Certificate thumbprint: '" + certThumbprint + "'");
 
@@ -396,7 +390,7 @@ namespace InstallerUtilities
                     var newBinding = site.Bindings.CreateElement("binding");
 
                     newBinding.Protocol = protocol;
-                    newBinding.BindingInformation = ip + ":" + port + ":" + host_header;
+                    newBinding.BindingInformation = ip + ":" + port + ":" + hostHeader;
 
                     if (!string.IsNullOrEmpty(certThumbprint))
                     {
@@ -942,7 +936,7 @@ namespace InstallerUtilities
                 {
                     userName = pool.ProcessModel.UserName;
                 }
-                return $"{idType.ToString()};{userName}";
+                return $"{idType};{userName}";
             }
             Logging.UpdateLogFile("Unable to locate application pool!");
             return "";

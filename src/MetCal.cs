@@ -73,7 +73,7 @@ namespace InstallerUtilities {
                     return 0;
                 } else {
                     //check for write permissions
-                    if ((metcalini.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly == true) {
+                    if ((metcalini.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
                         // Reached when the read-only attribute is set. That attribute is the only
                         // check, so any other cause of a failed write shows up later as a zero
                         // return.
@@ -132,57 +132,57 @@ namespace InstallerUtilities {
                 // Optional subfolders acc, pic, UserPrograms and CorTemplates are written only if
                 // they exist on the share; otherwise their keys keep whatever value the file
                 // already holds.
-                string tmpVal = sharePath + @"\acc";
-                if (Directory.Exists(tmpVal)) {
-                    writeResult = WritePrivateProfileString("startup", "accdir", tmpVal, metcalini.FullName);
+                string folderPath = sharePath + @"\acc";
+                if (Directory.Exists(folderPath)) {
+                    writeResult = WritePrivateProfileString("startup", "accdir", folderPath, metcalini.FullName);
                     if (writeResult == 0) {
-                        Logging.UpdateLogFile("Setting 'accdir' entry in 'startup' to the value '" + tmpVal + "' failed");
+                        Logging.UpdateLogFile("Setting 'accdir' entry in 'startup' to the value '" + folderPath + "' failed");
                     } else {
-                        Logging.UpdateLogFile("SetShare: Directory '" + tmpVal + "' does not exist");
+                        Logging.UpdateLogFile("SetShare: Directory '" + folderPath + "' does not exist");
                     }
                 }
 
-                tmpVal = sharePath + @"\pic";
-                if (Directory.Exists(tmpVal)) {
-                    writeResult = WritePrivateProfileString("startup", "picdir", tmpVal, metcalini.FullName);
+                folderPath = sharePath + @"\pic";
+                if (Directory.Exists(folderPath)) {
+                    writeResult = WritePrivateProfileString("startup", "picdir", folderPath, metcalini.FullName);
                     if (writeResult == 0) {
-                        Logging.UpdateLogFile("Setting 'picdir' entry in 'startup' to the value '" + tmpVal + "' failed");
+                        Logging.UpdateLogFile("Setting 'picdir' entry in 'startup' to the value '" + folderPath + "' failed");
                     } else {
-                        Logging.UpdateLogFile("SetShare: Directory '" + tmpVal + "' does not exist");
+                        Logging.UpdateLogFile("SetShare: Directory '" + folderPath + "' does not exist");
                     }
                 }
 
                 // proc is written without an existence check, and the same path fills procdir and
                 // four Editor keys.
-                tmpVal = sharePath + @"\proc"; //we know the procedure directory should exist
-                writeResult = WritePrivateProfileString("startup", "procdir", tmpVal, metcalini.FullName);
+                folderPath = sharePath + @"\proc"; //we know the procedure directory should exist
+                writeResult = WritePrivateProfileString("startup", "procdir", folderPath, metcalini.FullName);
                 if (writeResult == 0) {
-                    Logging.UpdateLogFile("Setting 'procdir' entry in 'startup' to the value '" + tmpVal + "' failed");
+                    Logging.UpdateLogFile("Setting 'procdir' entry in 'startup' to the value '" + folderPath + "' failed");
                 }
-                writeResult = WritePrivateProfileString("Editor", "Save Path", tmpVal, metcalini.FullName);
+                writeResult = WritePrivateProfileString("Editor", "Save Path", folderPath, metcalini.FullName);
                 if (writeResult == 0) {
-                    Logging.UpdateLogFile("Setting 'Save Path' entry in 'Editor' to the value '" + tmpVal + "' failed");
+                    Logging.UpdateLogFile("Setting 'Save Path' entry in 'Editor' to the value '" + folderPath + "' failed");
                 }
-                writeResult = WritePrivateProfileString("Editor", "Pack Read Directory", tmpVal, metcalini.FullName);
+                writeResult = WritePrivateProfileString("Editor", "Pack Read Directory", folderPath, metcalini.FullName);
                 if (writeResult == 0) {
-                    Logging.UpdateLogFile("Setting 'Pack Read Directory' entry in 'Editor' to the value '" + tmpVal + "' failed");
+                    Logging.UpdateLogFile("Setting 'Pack Read Directory' entry in 'Editor' to the value '" + folderPath + "' failed");
                 }
-                writeResult = WritePrivateProfileString("Editor", "Pack Write Directory", tmpVal, metcalini.FullName);
+                writeResult = WritePrivateProfileString("Editor", "Pack Write Directory", folderPath, metcalini.FullName);
                 if (writeResult == 0) {
-                    Logging.UpdateLogFile("Setting 'Pack Write Directory' entry in 'Editor' to the value '" + tmpVal + "' failed");
+                    Logging.UpdateLogFile("Setting 'Pack Write Directory' entry in 'Editor' to the value '" + folderPath + "' failed");
                 }
-                writeResult = WritePrivateProfileString("Editor", "Unpack Write Directory", tmpVal, metcalini.FullName);
+                writeResult = WritePrivateProfileString("Editor", "Unpack Write Directory", folderPath, metcalini.FullName);
                 if (writeResult == 0) {
-                    Logging.UpdateLogFile("Setting 'Unpack Write Directory' entry in 'Editor' to the value '" + tmpVal + "' failed");
+                    Logging.UpdateLogFile("Setting 'Unpack Write Directory' entry in 'Editor' to the value '" + folderPath + "' failed");
                 }
 
-                tmpVal = sharePath + @"\UserPrograms";
-                if (Directory.Exists(tmpVal)) {
-                    writeResult = WritePrivateProfileString("startup", "user_prog_dir", tmpVal, metcalini.FullName);
+                folderPath = sharePath + @"\UserPrograms";
+                if (Directory.Exists(folderPath)) {
+                    writeResult = WritePrivateProfileString("startup", "user_prog_dir", folderPath, metcalini.FullName);
                     if (writeResult == 0) {
-                        Logging.UpdateLogFile("Setting 'user_prog_dir' entry in 'startup' to the value '" + tmpVal + "' failed");
+                        Logging.UpdateLogFile("Setting 'user_prog_dir' entry in 'startup' to the value '" + folderPath + "' failed");
                     } else {
-                        Logging.UpdateLogFile("SetShare: " + tmpVal + " does not exist");
+                        Logging.UpdateLogFile("SetShare: " + folderPath + " does not exist");
                     }
                 }
 
@@ -218,13 +218,13 @@ namespace InstallerUtilities {
                     }
                 }
 
-                tmpVal = sharePath + @"\CorTemplates";
-                if (Directory.Exists(tmpVal)) {
-                    writeResult = WritePrivateProfileString("startup", "cortemplates", tmpVal, metcalini.FullName);
+                folderPath = sharePath + @"\CorTemplates";
+                if (Directory.Exists(folderPath)) {
+                    writeResult = WritePrivateProfileString("startup", "cortemplates", folderPath, metcalini.FullName);
                     if (writeResult == 0) {
-                        Logging.UpdateLogFile("Setting 'cortemplates' entry in 'startup' to the value '" + tmpVal + "' failed");
+                        Logging.UpdateLogFile("Setting 'cortemplates' entry in 'startup' to the value '" + folderPath + "' failed");
                     } else {
-                        Logging.UpdateLogFile("SetShare: " + tmpVal + " does not exist");
+                        Logging.UpdateLogFile("SetShare: " + folderPath + " does not exist");
                     }
                 }
             } else {
@@ -318,8 +318,8 @@ namespace InstallerUtilities {
             string varFile = "variable.dat";
             string varPath = Path.Combine(workingDataDir.FullName, varFile); //build up the path
 
-            var writeResultvarFile = WritePrivateProfileString("startup", "varfile", varPath, metcalini.FullName);
-            if (writeResultvarFile == 0) {
+            var writeResultVarFile = WritePrivateProfileString("startup", "varfile", varPath, metcalini.FullName);
+            if (writeResultVarFile == 0) {
                 Logging.UpdateLogFile("Setting 'varfile' entry in 'startup' to the value '" + varPath + "' failed");
             }
 
