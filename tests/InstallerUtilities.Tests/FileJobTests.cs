@@ -1,5 +1,6 @@
 /*
- * The jobs that run through files and text alone: J1-J13 and J16 (shared/JOBS.md).
+ * The jobs that run through files and text alone: the config files, encryption, localization,
+ * web.config, the driver check and the TCP port check.
  */
 using System;
 using System.IO;

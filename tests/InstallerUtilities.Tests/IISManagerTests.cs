@@ -1,5 +1,5 @@
 /*
- * The IIS jobs J23-J38, through IISManager and the IIS stand-in (stubs/WebAdministration), which
+ * The IIS jobs, through IISManager and the IIS stand-in (stubs/WebAdministration), which
  * keeps its state in the applicationHost.config file that INSTALLERUTILITIES_IIS_CONFIG names.
  */
 using System;

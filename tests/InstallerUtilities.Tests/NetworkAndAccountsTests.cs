@@ -1,6 +1,6 @@
 /*
- * J17 (share names through netapi32), J39 (the password dialog, against the sign-in stand-in) and
- * the error paths of J21 and J22 (the firewall's COM objects cannot be activated under Mono).
+ * Share names (through netapi32), the password dialog (against the sign-in stand-in) and the
+ * error paths of the firewall jobs (the firewall's COM objects cannot be activated under Mono).
  */
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * The SQL Server jobs J41-J51, through SQLDatabase and the SQL Server stand-in
+ * The SQL Server jobs, through SQLDatabase and the SQL Server stand-in
  * (stubs/SqlManagementObjects) against MariaDB, where .ci/run creates the account used here.
  * Each test starts from a fresh database loaded from src/Schema.sql.
  */

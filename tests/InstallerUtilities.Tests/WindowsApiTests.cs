@@ -1,6 +1,6 @@
 /*
  * The jobs that reach Windows DLLs, here through the Windows API stand-in (stubs/WindowsApi):
- * J14 and J15 (INI profile strings) and J20 (account rights).
+ * MetCal's INI profile strings and LsaWrapper's account rights.
  */
 using System;
 using System.Collections.Generic;
