@@ -931,7 +931,7 @@ namespace InstallerUtilities
                 // Store the result in the registry
                 try
                 {                    
-                    Logging.UpdateLogFile($"Writing result to 'SOFTWARE\\Fluke\\METTEAM\\MySettings' key in the registry...");
+                    Logging.UpdateLogFile("Writing result to 'SOFTWARE\\Fluke\\METTEAM\\MySettings' key in the registry...");
                     using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Fluke\\METTEAM\\MySettings"))
                     {
                         key.SetValue("DB_VERSION_RESULT", $"{result}");
